@@ -12,7 +12,7 @@ internal sealed partial class DirectoryLister : IDirectoryLister
     {
         RecurseSubdirectories = false,
         IgnoreInaccessible = false,
-        AttributesToSkip = FileAttributes.None,
+        AttributesToSkip = default(FileAttributes),
         ReturnSpecialDirectories = false
     };
 
@@ -26,4 +26,7 @@ internal sealed partial class DirectoryLister : IDirectoryLister
             Options
         );
     }
+
+    private static DirEntry ToDirEntry(ref FileSystemEntry entry) =>
+        new(entry.ToFullPath(), entry.FileName.ToString(), entry.Attributes, entry.Length, entry.LastWriteTimeUtc);
 }

@@ -150,9 +150,9 @@ internal sealed partial class MainForm : Form
             SendSettings2 settings = _sendSettings ?? new SendSettings2
             (
                 string.Empty,
-                Localize("result.job.coveringAction.none"),
-                Localize("result.job.deployMethod.none"),
-                Localize("result.job.coveringReachable.no")
+                Loc.Text("result.job.coveringAction.none"),
+                Loc.Text("result.job.deployMethod.none"),
+                Loc.Text("result.job.coveringReachable.no")
             );
             outcome = await GraphMailSender.SendAsync
             (
@@ -228,5 +228,52 @@ internal sealed partial class MainForm : Form
             // Runs even when the refresh throws, so the list is never left stuck busy.
             _browsers.SetBusy(false, null);
         }
+    }
+
+    /// <summary>Swaps the host's content for <paramref name="step"/>; the header stays put.</summary>
+    private void ShowStep(Control step)
+    {
+        _host.Controls.Clear();
+        _host.Controls.Add(step);
+    }
+
+    /// <summary>A new or re-read snapshot gets its own account key and no job settings yet.</summary>
+    private void ResetSendState()
+    {
+        _accountKey = AccountKey.For(_snapshot!);
+        _sendSettings = null;
+    }
+
+    private async void OnScanAgainRequested(object? sender, EventArgs e)
+    {
+        await ScanAsync(_snapshot?.ClientNote ?? string.Empty);
+    }
+
+    private void OnManifestExportRequested(object? sender, EventArgs e)
+    {
+        _browsers.SetBusy(false, ExportReport());
+    }
+
+    private void OnExportRequested(object? sender, EventArgs e)
+    {
+        _summary.SetStatus(ExportReport());
+    }
+
+    /// <summary>Saves the report and says where, or why it couldn't.</summary>
+    private string ExportReport()
+    {
+        try
+        {
+            return string.Format(Loc.Text("export.saved"), ReportSaver.Save(_snapshot!));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return string.Format(Loc.Text("export.failed"), ex.Message);
+        }
+    }
+
+    private void OnDoneRequested(object? sender, EventArgs e)
+    {
+        Close();
     }
 }

@@ -59,4 +59,26 @@ internal sealed partial class ProgressPanel : UserControl
 
         Controls.Add(panel);
     }
+
+    /// <summary>Every dot back to queued and the bar to zero, for a new scan.</summary>
+    public void Reset()
+    {
+        foreach (Label dot in _dots.Values)
+        {
+            dot.Text = Loc.Text("scan.row.dot.queued");
+            dot.ForeColor = Theme.MutedColor;
+        }
+        _overall.Value = 0;
+    }
+
+    /// <summary>A finished item: its dot shows how it came out, and the bar steps on.</summary>
+    public void Report(ProfileIdentity item)
+    {
+        if (_dots.TryGetValue(item.Name, out Label? dot))
+        {
+            dot.Text = Loc.Text("scan.row.dot." + item.Status);
+            dot.ForeColor = item.Status == "collected" ? Theme.PrimaryColor : Color.FromArgb(0xa4, 0x26, 0x2c);
+        }
+        _overall.Value = Math.Min(_overall.Maximum, _overall.Value + 1);
+    }
 }

@@ -85,4 +85,29 @@ internal sealed partial class SearchPanel : UserControl
 
         Controls.Add(panel);
     }
+
+    /// <summary>A titled card listing one line per item.</summary>
+    private static Control MakeCheckCard(string title, IEnumerable<string> lines)
+    {
+        FlowLayoutPanel card = new()
+        {
+            FlowDirection = FlowDirection.TopDown,
+            WrapContents = false,
+            AutoSize = true,
+            BorderStyle = BorderStyle.FixedSingle,
+            Padding = new Padding(12),
+            Margin = new Padding(0, 0, 16, 0)
+        };
+        Label heading = Theme.MakeLabel(title, Theme.ButtonFont, Theme.PrimaryColor);
+        heading.Margin = new Padding(0, 0, 0, 6);
+        card.Controls.Add(heading);
+        foreach (string line in lines)
+            card.Controls.Add(Theme.MakeLabel("\u2022 " + line, Theme.BodyFont));
+        return card;
+    }
+
+    private void OnContinueClick(object? sender, EventArgs e)
+    {
+        ContinueRequested?.Invoke(this, _nameBox.Text.Trim());
+    }
 }

@@ -1,5 +1,11 @@
 namespace TaldaDor.Core.Collection;
 
+/// <summary>What <c>NetGetJoinInformation</c> reports.</summary>
+public enum NetJoinStatus { Unknown, Unjoined, Workgroup, Domain }
+
+/// <summary>Which Microsoft Entra link the device has.</summary>
+public enum AadJoinKind { None, Device, Workplace }
+
 /// <summary>The raw facts about how the device is joined, as Windows reports them.</summary>
 public sealed record JoinRaw(
     NetJoinStatus NetStatus,

@@ -313,3 +313,177 @@ public sealed class InstalledApp
     /// </summary>
     [JsonPropertyName("context")] public string? ContextValue { get; set; }
 }
+
+/// <summary>Whether an item exists once for the whole PC or once per Windows user.</summary>
+public enum ItemScope { Machine, User }
+
+/// <summary>Whether an item was read as the person it describes (trusted) or from another account.</summary>
+public enum ItemContext { Unknown, Trusted, Untrusted }
+
+public sealed class OutlookSection : SectionBase
+{
+    public OutlookClientInfo Classic { get; set; } = new();
+    public OutlookClientInfo New { get; set; } = new();
+    public bool Configured { get; set; }
+    public string? DefaultClient { get; set; }  // classic | new | null
+    public List<OutlookAccount> Accounts { get; set; } = new();
+    public List<PstFile> Files { get; set; } = new();
+}
+
+public sealed class OutlookClientInfo
+{
+    public bool Installed { get; set; }
+    public bool Configured { get; set; }
+    public string? Version { get; set; }
+    public int AccountCount { get; set; }
+    public string? DefaultProfile { get; set; }
+}
+
+public sealed class OutlookAccount
+{
+    public string Client { get; set; } = "";  // classic | new
+    public string Kind { get; set; } = "Unknown";
+    public string? EmailAddress { get; set; }
+    public string? DisplayName { get; set; }
+    public string? ProfileName { get; set; }
+    public string? Server { get; set; }
+    public bool IsPrimary { get; set; }
+}
+
+public sealed class PstFile
+{
+    public string Path { get; set; } = "";
+    public long? SizeBytes { get; set; }
+    public System.DateTimeOffset? LastModified { get; set; }
+    public bool Exists { get; set; }
+    public bool FoundOnDisk { get; set; }
+    public bool InOutlookProfile { get; set; }
+    public string? ProfileName { get; set; }
+}
+
+public sealed class BrowsersSection : SectionBase
+{
+    public List<BrowserUserData> UserDataFolders { get; set; } = new();
+    public List<BrowserProfile> Profiles { get; set; } = new();
+}
+
+public sealed class BrowserUserData
+{
+    public string Browser { get; set; } = "";
+    public bool Found { get; set; }
+}
+
+public sealed class BrowserProfile
+{
+    public string Browser { get; set; } = "";
+    public string Directory { get; set; } = "";
+    public string? Name { get; set; }
+    public bool SignedIn { get; set; }
+    public string? AccountEmail { get; set; }
+    public string? AccountName { get; set; }
+    public string SyncState { get; set; } = "unknown";
+    public List<string> SyncEvidence { get; set; } = new();
+    public bool? SyncPasswords { get; set; }
+    public bool? SyncBookmarks { get; set; }
+    public bool HasBookmarksFile { get; set; }
+}
+
+public sealed class MappedDrivesSection : SectionBase
+{
+    public List<MappedDrive> Drives { get; set; } = new();
+}
+
+public sealed class MappedDrive : ScopedItem
+{
+    public string Letter { get; set; } = "";
+    public string? RemotePath { get; set; }
+    public string State { get; set; } = "";  // connected | unavailable | disconnected
+    public bool InSession { get; set; }
+    public bool Saved { get; set; }
+    public string? UserName { get; set; }
+}
+
+public sealed class PrintersSection : SectionBase
+{
+    public List<PrinterInfo> Printers { get; set; } = new();
+}
+
+public sealed class PrinterInfo : ScopedItem
+{
+    public string Name { get; set; } = "";
+    public string? Driver { get; set; }
+    public string? PortName { get; set; }
+    /// <summary>The connection type <c>PrinterPortClassifier.Classify</c> gives.</summary>
+    public string PortKind { get; set; } = "Other";
+    public string? Host { get; set; }
+    public bool IsDefault { get; set; }
+    public bool IsShared { get; set; }
+    public string? ShareName { get; set; }
+}
+
+public sealed class NetworkSection : SectionBase
+{
+    public List<NetworkAdapterInfo> Adapters { get; set; } = new();
+    public bool WifiNameWithheld { get; set; }
+}
+
+public sealed class NetworkAdapterInfo
+{
+    public string Name { get; set; } = "";
+    public string? Description { get; set; }
+    public string Kind { get; set; } = "Other";
+    public string Status { get; set; } = "";
+    public string? MacAddress { get; set; }
+    public long? SpeedMbps { get; set; }
+    public string? Ssid { get; set; }
+    public bool? DhcpEnabled { get; set; }
+    public List<string> IPv4 { get; set; } = new();
+    public List<string> IPv6 { get; set; } = new();
+    public List<string> Gateways { get; set; } = new();
+    public List<string> DnsServers { get; set; } = new();
+}
+
+public sealed class ServerRolesSection : SectionBase
+{
+    public string ServerType { get; set; } = "";
+    public string? DomainName { get; set; }
+    public List<ServerRoleInfo> Roles { get; set; } = new();
+    public List<FileShareInfo> Shares { get; set; } = new();
+    public List<VirtualMachineInfo> VirtualMachines { get; set; } = new();
+}
+
+public sealed class ServerRoleInfo
+{
+    public int FeatureId { get; set; }
+    public string Name { get; set; } = "";
+    public List<string> Parts { get; set; } = new();
+    public string? Service { get; set; }
+    public string? ServiceState { get; set; }
+}
+
+public sealed class FileShareInfo
+{
+    public string Name { get; set; } = "";
+    public string? Path { get; set; }
+    public string? Description { get; set; }
+    public bool IsSystemShare { get; set; }
+}
+
+public sealed class VirtualMachineInfo
+{
+    public string Name { get; set; } = "";
+    public string Id { get; set; } = "";
+    public string State { get; set; } = "";
+    public int? Generation { get; set; }
+    public string? ConfigurationVersion { get; set; }
+    public long? MemoryMb { get; set; }
+    public bool? DynamicMemory { get; set; }
+    public int? VirtualProcessors { get; set; }
+    public List<VirtualDiskInfo> Disks { get; set; } = new();
+}
+
+public sealed class VirtualDiskInfo
+{
+    public string Path { get; set; } = "";
+    public long? SizeBytes { get; set; }
+}

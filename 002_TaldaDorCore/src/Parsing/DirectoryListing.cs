@@ -9,6 +9,12 @@ public readonly record struct DirEntry(string FullPath, string Name, FileAttribu
     public bool IsDirectory => (Attributes & FileAttributes.Directory) != 0;
 }
 
+/// <summary>Lists the direct entries of one folder; throws when the folder can't be read.</summary>
+public interface IDirectoryLister
+{
+    IEnumerable<DirEntry> List(string path);
+}
+
 /// <summary>
 /// A deadline for a read or a scan: expired once its allowance has passed on the given clock, or
 /// once its cancellation is requested.

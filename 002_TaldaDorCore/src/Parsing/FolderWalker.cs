@@ -1,3 +1,5 @@
+using TaldaDor.Core.Collection;
+
 namespace TaldaDor.Core.Parsing;
 
 /// <summary>

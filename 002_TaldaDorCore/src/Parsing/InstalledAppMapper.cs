@@ -231,9 +231,7 @@ public static partial class InstalledAppMapper
         return long.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), out var n) && n == 1;
     }
 
-    [GeneratedRegex(@"^\{[0-9A-Fa-f-]{36}\}$")]
-    private static partial Regex MsiKeyName();
+    private static Regex MsiKeyName() => new(@"^\{[0-9A-Fa-f-]{36}\}$");
 
-    [GeneratedRegex(@"(\{[0-9A-Fa-f-]{36}\})")]
-    private static partial Regex MsiInString();
+    private static Regex MsiInString() => new(@"(\{[0-9A-Fa-f-]{36}\})");
 }

@@ -146,7 +146,7 @@ public static class ServerRolesMapper
     {
         null => "not found",
         { StartType: var startType } when string.Equals(startType, "Disabled", StringComparison.OrdinalIgnoreCase) => "disabled",
-        { Status: var status } => status.Replace(" ", "", StringComparison.Ordinal).ToLowerInvariant() switch
+        { Status: var status } => status.Replace(" ", "").ToLowerInvariant() switch
         {
             "startpending" => "starting",
             "stoppending" => "stopping",

@@ -1,5 +1,9 @@
 namespace TaldaDor.Core.Parsing;
 
+public enum UninstallHive { LocalMachine, CurrentUser }
+
+public enum RegistryViewKind { Native, Registry32 }
+
 public sealed record UninstallRoot(
     UninstallHive Hive,
     RegistryViewKind View,

@@ -613,7 +613,7 @@ public static class ReportHtmlRenderer
         Row(h, "SYSTEM", rc.IsSystem ? "yes" : "no");
         // Anything other than Trusted is reported as untrusted, matching the warnings in the
         // header.
-        Row(h, "User items", rc.UserContext == UserContext.Trusted ? "trusted" : "untrusted (other account)");
+        Row(h, "User items", rc.UserContext == ItemContext.Trusted ? "trusted" : "untrusted (other account)");
         h.Append("</table>");
     }
 
