@@ -38,7 +38,7 @@ internal sealed class BrowserListPanel : UserControl
         intro.Margin = new Padding(0, 4, 0, 12);
         panel.Controls.Add(intro);
 
-        _sections = MakeList(240, (Loc.Text("result.column.section"), 200), (Loc.Text("result.column.status"), 110), (Loc.Text("result.column.summary"), 570));
+        _sections = MakeList(240, (Loc.Text("result.column.section"), 240), (Loc.Text("result.column.status"), 100), (Loc.Text("result.column.summary"), 540));
         _sections.SelectedIndexChanged += (_, _) => ShowDetails();
         panel.Controls.Add(_sections);
 

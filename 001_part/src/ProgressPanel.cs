@@ -77,7 +77,13 @@ internal sealed partial class ProgressPanel : UserControl
         if (_dots.TryGetValue(item.Name, out Label? dot))
         {
             dot.Text = Loc.Text("scan.row.dot." + item.Status);
-            dot.ForeColor = item.Status == "collected" ? Theme.PrimaryColor : Color.FromArgb(0xa4, 0x26, 0x2c);
+            // The report's chip colours: blue collected, amber partial, red unavailable.
+            dot.ForeColor = item.Status switch
+            {
+                "collected" => Theme.PrimaryColor,
+                "partial" => ColorTranslator.FromHtml("#9a5b00"),
+                _ => ColorTranslator.FromHtml("#a4262c")
+            };
         }
         _overall.Value = Math.Min(_overall.Maximum, _overall.Value + 1);
     }

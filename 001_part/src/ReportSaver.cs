@@ -1,4 +1,3 @@
-using System.Text;
 using TaldaDor.Core.Model;
 using TaldaDor.Core.Report;
 
@@ -25,7 +24,7 @@ internal static class ReportSaver
             {
                 Directory.CreateDirectory(folder);
                 foreach (var (extension, text) in files)
-                    File.WriteAllText(Path.Combine(folder, baseName + extension), text, Encoding.UTF8);
+                    File.WriteAllText(Path.Combine(folder, baseName + extension), text);
                 return folder;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

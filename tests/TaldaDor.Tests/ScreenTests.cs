@@ -8,6 +8,7 @@ public sealed class ScreenTests : IDisposable
     private readonly SynchronizationContext? _previous = SynchronizationContext.Current;
     private readonly MainForm _form;
     private readonly List<string> _saved = new();
+    private readonly DateTime _started = DateTime.UtcNow.AddSeconds(-1);
 
     public ScreenTests()
     {
@@ -53,7 +54,7 @@ public sealed class ScreenTests : IDisposable
         Button(key).PerformClick();
         string prefix = Loc.Text("export.saved").Replace("{0}", "");
         Assert.StartsWith(prefix, message());
-        string[] files = Directory.GetFiles(message().Substring(prefix.Length), "PC-Checkup_*");
+        string[] files = Directory.GetFiles(message().Substring(prefix.Length), "PC-Checkup_*").Where(f => File.GetLastWriteTimeUtc(f) >= _started).ToArray();
         _saved.AddRange(files);
         Assert.Equal(new[] { ".html", ".json", ".txt" }, files.Select(Path.GetExtension).Distinct().OrderBy(e => e));
         return File.ReadAllText(files.Where(f => f.EndsWith(".txt")).OrderBy(File.GetLastWriteTimeUtc).Last());
