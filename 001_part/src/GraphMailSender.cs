@@ -54,7 +54,7 @@ internal static class GraphMailSender
             DeployMethod = settings.DeployMethod,
             CoveringReachable = settings.CoveringReachable
         };
-        string saved = Path.Combine(ReportSaver.Save(snapshot), ReportFiles.BaseName(snapshot.ComputerName, snapshot.CollectedAtUtc));
+        string saved = ReportSaver.Save(snapshot);
 
         Configuration config = LoadConfiguration();
         if (!config.IsConfigured)

@@ -264,7 +264,7 @@ internal sealed partial class MainForm : Form
     {
         try
         {
-            return string.Format(Loc.Text("export.saved"), ReportSaver.Save(_snapshot!));
+            return string.Format(Loc.Text("export.saved"), Path.GetDirectoryName(ReportSaver.Save(_snapshot!)));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

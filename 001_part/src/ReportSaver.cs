@@ -4,7 +4,7 @@ using TaldaDor.Core.Report;
 /// <summary>Writes the HTML, JSON and text reports into the first candidate folder that accepts them.</summary>
 internal static class ReportSaver
 {
-    /// <returns>The folder the three files were written to.</returns>
+    /// <returns>The path of the three files written, without their extension.</returns>
     public static string Save(Snapshot snapshot)
     {
         string baseName = ReportFiles.BaseName(snapshot.ComputerName, snapshot.CollectedAtUtc);
@@ -25,7 +25,7 @@ internal static class ReportSaver
                 Directory.CreateDirectory(folder);
                 foreach (var (extension, text) in files)
                     File.WriteAllText(Path.Combine(folder, baseName + extension), text);
-                return folder;
+                return Path.Combine(folder, baseName);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {

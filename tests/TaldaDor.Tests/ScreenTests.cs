@@ -42,7 +42,7 @@ public sealed class ScreenTests : IDisposable
     private void Start(string name)
     {
         Assert.True(IsShown<SearchPanel>());
-        Shown<SearchPanel>().Controls.Cast<Control>().SelectMany(All).OfType<TextBox>().Single().Text = name;
+        All(Shown<SearchPanel>()).OfType<TextBox>().Single().Text = name;
         Button("welcome.action.start").PerformClick();
         Assert.True(IsShown<ProgressPanel>());
         Pump(IsShown<BrowserListPanel>);
