@@ -24,14 +24,16 @@ internal static class Reg
 
     public static string? String(RegistryHive hive, string path, string name) => Value(hive, path, name) as string;
 
-    /// <summary>Each subkey's name, opened; the caller disposes each.</summary>
+    /// <summary>Each readable subkey's name, opened; the caller disposes each.</summary>
     public static IEnumerable<(string Name, RegistryKey Key)> SubKeys(RegistryKey? key)
     {
         if (key == null)
             yield break;
         foreach (string name in key.GetSubKeyNames())
         {
-            RegistryKey? sub = key.OpenSubKey(name);
+            RegistryKey? sub;
+            try { sub = key.OpenSubKey(name); }
+            catch (Exception ex) when (ex is SecurityException or UnauthorizedAccessException or IOException) { continue; }
             if (sub != null)
                 yield return (name, sub);
         }

@@ -11,6 +11,8 @@ internal static class SignedInUserCollector
     private const string LinkedAccountsKey = @"Software\Microsoft\IdentityCRL\UserExtendedProperties";
     private const int NameDisplay = 3;
     private const int NameUserPrincipal = 8;
+    /// <summary>SYSTEM, LocalService and NetworkService: profiles every PC has, of no person.</summary>
+    private static readonly HashSet<string> ServiceSids = new(StringComparer.OrdinalIgnoreCase) { "S-1-5-18", "S-1-5-19", "S-1-5-20" };
 
     public static SignedInUserSection Collect(Snapshot s)
     {
@@ -34,16 +36,19 @@ internal static class SignedInUserCollector
         {
             using (profile)
             {
-                if (profile.GetValue("ProfileImagePath") is not string path)
+                if (ServiceSids.Contains(sid) || profile.GetValue("ProfileImagePath") is not string path)
                     continue;
-                using RegistryKey? loaded = Registry.Users.OpenSubKey(sid);
+                bool loaded;
+                // Another account's loaded hive is there, but refuses to be read.
+                try { using RegistryKey? hive = Registry.Users.OpenSubKey(sid); loaded = hive != null; }
+                catch (System.Security.SecurityException) { loaded = true; }
                 user.Profiles.Add(new UserProfileInfo
                 {
                     Sid = sid,
                     AccountName = Path.GetFileName(path.TrimEnd('\\')),
                     Path = path,
                     LastUsed = LoadTime(profile),
-                    Loaded = loaded != null,
+                    Loaded = loaded,
                     IsCurrentUser = string.Equals(sid, rc.ProcessUserSid, StringComparison.OrdinalIgnoreCase)
                 });
             }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using TaldaDor.Core.Envelope;
 using TaldaDor.Core.Model;
 using TaldaDor.Core.Report;
@@ -31,6 +32,24 @@ public class ReportTests
         Assert.Contains("8. Mapped drives [partial] [Other account]" + Environment.NewLine + "   1 mapped drive" + Environment.NewLine
             + "   Reason: elevated session: saved mappings only", text);
         Assert.DoesNotContain("11.", text);
+    }
+
+    [Fact]
+    public void Reports_are_dated_alike_whatever_the_culture_of_the_pc()
+    {
+        CultureInfo previous = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try
+        {
+            Snapshot s = Sample.Snapshot();
+            Assert.Contains("Collected 2026-12-01 09:30 UTC", ReportHtmlRenderer.Render(s));
+            Assert.Contains("Collected 2026-12-01 09:30 UTC", ReportTextRenderer.Render(s));
+            Assert.Equal("PC-Checkup_PC-0042_20261201-093000", ReportFiles.BaseName(s.ComputerName, s.CollectedAtUtc));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = previous;
+        }
     }
 
     [Fact]

@@ -58,6 +58,13 @@ public class RulesTests
         Assert.True(section.New.Installed);
         Assert.Null(section.DefaultClient);
 
+        OutlookSection identities = new();
+        OutlookParser.Apply(identities, new ClassicOutlookFacts(), new NewOutlookFacts
+        {
+            UserSettingsJson = "{\"Identities\":{\"IdentityMap\":{\"ana@contoso.com\":\"0\"},\"IdentityProperties\":{\"0\":{\"1\":\"1\"}}}}"
+        });
+        Assert.Equal(("ana@contoso.com", "Microsoft 365"), (Assert.Single(identities.Accounts).EmailAddress, identities.Accounts[0].Kind));
+
         OutlookSection broken = new();
         OutlookParser.Apply(broken, new ClassicOutlookFacts(), new NewOutlookFacts { UserSettingsJson = "{oops", SettingsFilePresent = true });
         Assert.Equal("partial", broken.Status);

@@ -8,6 +8,7 @@ public class ScanTests
 {
     private const string Printers = @"SYSTEM\CurrentControlSet\Control\Print\Printers\Office Printer";
     private const string ProductOptions = @"SYSTEM\CurrentControlSet\Control\ProductOptions";
+    private const string ProfileList = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList";
 
     private sealed class Reports : IProgress<ProfileIdentity>
     {
@@ -20,6 +21,8 @@ public class ScanTests
     {
         using Seeds seeds = new();
         seeds.Key(Registry.LocalMachine, ProductOptions, ("ProductType", "WinNT"));
+        seeds.Key(Registry.LocalMachine, ProfileList + @"\S-1-5-18", ("ProfileImagePath", @"C:\WINDOWS\system32\config\systemprofile"));
+        seeds.Key(Registry.LocalMachine, ProfileList + @"\S-1-5-21-7-1002", ("ProfileImagePath", @"C:\Users\ben"));
         seeds.Key(Registry.LocalMachine, InstalledAppMapper.UninstallSubKey + @"\{11111111-2222-3333-4444-555555555555}",
             ("DisplayName", "Seeded Editor"), ("DisplayVersion", "4.2"));
         string oneDrive = Path.Combine(seeds.Folder, "OneDrive - Contoso");
@@ -38,6 +41,7 @@ public class ScanTests
 
         Assert.Equal("Ana", s.ClientNote);
         Assert.Contains(s.InstalledApps.Apps, a => a.DisplayName == "Seeded Editor" && a.DisplayVersion == "4.2");
+        Assert.Equal("S-1-5-21-7-1002", Assert.Single(s.SignedInUser.Profiles).Sid, ignoreCase: true);
         Assert.Equal("ana@contoso.com", Assert.Single(s.OneDrive.Accounts).UserEmail);
         KnownFolderState documents = s.OneDrive.KnownFolders.Single(f => f.Name == "Documents");
         Assert.Equal((true, 1234L), (documents.BackedUpToOneDrive, documents.LocalBytes));

@@ -311,11 +311,17 @@ public static class OutlookParser
     {
         var map = Child(Child(root, "Identities"), "IdentityMap");
         if (map is not { ValueKind: JsonValueKind.Object }) return [];
-        // Accounts from the map carry no Kind or display name, as the map key is the only field
-        // read.
+        // The kind comes from the identity's type code, when one is recorded; the map carries no
+        // display name.
+        var codes = IdentityCodes(root);
         return map.Value.EnumerateObject()
             .Where(p => !string.IsNullOrWhiteSpace(p.Name))
-            .Select(p => new OutlookAccount { Client = "new", EmailAddress = p.Name })
+            .Select(p => new OutlookAccount
+            {
+                Client = "new",
+                Kind = codes.TryGetValue(p.Name, out string? code) ? IdentityKind(code) : "Unknown",
+                EmailAddress = p.Name,
+            })
             .ToList();
     }
 

@@ -27,7 +27,7 @@ public static class ReportFiles
     /// "PC-Checkup_&lt;computer&gt;_&lt;UTC timestamp&gt;" - shared by every file of a save.
     /// </summary>
     public static string BaseName(string computerName, DateTimeOffset collectedAtUtc)
-        => $"PC-Checkup_{SafeFileSegment(computerName)}_{collectedAtUtc.UtcDateTime:yyyyMMdd-HHmmss}";
+        => FormattableString.Invariant($"PC-Checkup_{SafeFileSegment(computerName)}_{collectedAtUtc.UtcDateTime:yyyyMMdd-HHmmss}");
 
     /// <summary>Keeps a computer name usable inside a file name: no path separators, no control
     /// characters, no leading or trailing dots or dashes, nothing long.</summary>

@@ -97,9 +97,9 @@ public static class ReportHtmlRenderer
     private static void Header(StringBuilder h, Snapshot s)
     {
         h.Append("<h1>PC Checkup: ").Append(E(s.ComputerName)).Append("</h1>");
-        // The timestamp is formatted with an explicit UTC suffix. The value is printed as stored
-        // and is not converted to local time.
-        h.Append("<div class=\"muted\">Collected ").Append(E(s.CollectedAtUtc.ToString("yyyy-MM-dd HH:mm 'UTC'")));
+        // The timestamp is formatted with an explicit UTC suffix, in the invariant culture like
+        // the rest of the report. The value is printed as stored and is not converted to local time.
+        h.Append("<div class=\"muted\">Collected ").Append(E(s.CollectedAtUtc.ToString("yyyy-MM-dd HH:mm 'UTC'", System.Globalization.CultureInfo.InvariantCulture)));
         if (!string.IsNullOrWhiteSpace(s.RunContext.ProcessUser))
             h.Append(" &middot; run by ").Append(E(s.RunContext.ProcessUser));
         h.Append("</div>");

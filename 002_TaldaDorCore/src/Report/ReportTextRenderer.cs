@@ -14,8 +14,8 @@ public static class ReportTextRenderer
         var sb = new StringBuilder();
         sb.AppendLine($"Contoso IT PC Checkup - {s.ComputerName}");
         // The format string pins the timestamp to minutes, so two runs within the same minute
-        // print identical headers.
-        sb.AppendLine($"Collected {s.CollectedAtUtc:yyyy-MM-dd HH:mm} UTC by {s.RunContext.ProcessUser ?? "unknown user"}");
+        // print identical headers; the invariant culture keeps the machine's calendar out of it.
+        sb.AppendLine(FormattableString.Invariant($"Collected {s.CollectedAtUtc:yyyy-MM-dd HH:mm} UTC by {s.RunContext.ProcessUser ?? "unknown user"}"));
         if (!string.IsNullOrWhiteSpace(s.ClientNote))
             sb.AppendLine($"Client: {s.ClientNote}");
         // A checkup run as the wrong person reports the wrong user's
